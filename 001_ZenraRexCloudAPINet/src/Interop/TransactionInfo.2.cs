@@ -14,7 +14,10 @@ namespace ZenraRex.CloudAPINet.Interop
         Log,
         Warning,
         Error,
-        Severe
+        Severe,
+        Details = Trace,
+        Verbose = Debug,
+        Normal = Info
     }
 
     /// <summary>

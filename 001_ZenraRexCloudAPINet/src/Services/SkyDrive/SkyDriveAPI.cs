@@ -1,11 +1,12 @@
 using ZenraRex.CloudAPINet.Authentication;
 using ZenraRex.CloudAPINet.Data;
 using ZenraRex.CloudAPINet.Interop;
-using ZenraRex.CloudAPINet.Services.SkyDrive.Authentication;
 using ZenraRex.CloudAPINet.Services.SkyDrive.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Text;
 using System.Net;
@@ -23,9 +24,11 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
     public class SkyDriveAPI : AbstractIdBasedCloudAPI
     {
 
-        private const string base_url = "https://apis.live.net/v5.0";
+        private static readonly string base_url = ConfigurationManager.AppSettings["SkyDriveApiUrl"] ?? "https://apis.live.net/v5.0";
+        private static readonly string authorize_url = ConfigurationManager.AppSettings["SkyDriveAuthorizeUrl"] ?? "https://login.live.com/oauth20_authorize.srf";
+        private static readonly string token_url = ConfigurationManager.AppSettings["SkyDriveTokenUrl"] ?? "https://login.live.com/oauth20_token.srf";
 
-        private SkyDriveAuthenticationToken authenticationToken;
+        private OAuth2Token authenticationToken;
 
         protected string ClientID { get; private set; }        
         protected string ClientSecret { get; private set; }        
@@ -82,13 +85,13 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
         /// </summary>
         protected override void RestoreAuthString(String authString)
         {
-            authenticationToken = SkyDriveAuthenticationToken.FromCode(authString);
+            authenticationToken = OAuth2Token.FromCode(authString);
             this.Authenticated = true;
             this.OnAuthenticationUpdated(new AuthenticationEventArgs());
         }
 
         /// <summary>
-        /// The output must round-trip through SkyDriveAuthenticationToken.FromCode in
+        /// The output must round-trip through OAuth2Token.FromCode in
         /// RestoreAuthString.
         /// </summary>
         protected override String RetrieveAuthString()
@@ -103,17 +106,15 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
         /// </summary>
         public override void Authenticate(TransactionInfo info)
         {
-            SkyDriveAuthenticationForm form = new SkyDriveAuthenticationForm();
-            form.ClientID = ClientID;
-            form.ClientSecret = ClientSecret;
-            form.RedirectUrl = RedirectUrl;
+            OAuth2Form form = new OAuth2Form(authorize_url, token_url, ClientID, ClientSecret, RedirectUrl,
+                new KeyValuePair<String, String>("scope", "wl.offline_access wl.skydrive_update"));
             DialogResult res = form.ShowDialog();
             if (res != DialogResult.OK)
             {
                 throw new AuthenticationException(form.ErrorCode + " - " + form.ErrorDescription);
             }
 
-            authenticationToken = form.AuthenticationToken;
+            authenticationToken = form.getToken<OAuth2Token>();
             this.Authenticated = true;
             this.OnAuthenticationUpdated(new AuthenticationEventArgs());            
         }
@@ -133,7 +134,7 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
             }
             info.Log(LogLevel.Log, "Refreshing...");
 
-            UriBuilder builder = new UriBuilder("https://login.live.com/oauth20_token.srf");
+            UriBuilder builder = new UriBuilder(token_url);
 
 
             // Fields are "key=value" pairs joined with "&", with values inserted as given.
@@ -176,7 +177,7 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
             // keep their constructor defaults.
             JsonSerializerSettings settings = new JsonSerializerSettings();
             settings.NullValueHandling = NullValueHandling.Ignore;
-            authenticationToken = JsonConvert.DeserializeObject<SkyDriveAuthenticationToken>(content, settings);
+            authenticationToken = JsonConvert.DeserializeObject<OAuth2Token>(content, settings);
             this.Authenticated = true;
             info.Log(LogLevel.Log, "Refreshed!");
         }
