@@ -254,7 +254,7 @@ namespace ZenraRex.CloudAPINet.Services
 				RefreshAuthentication(new PartialTransactionInfo(info, 20, 30, false));
 				// If AddService rejected the service, this lookup finds no such name and returns
 				// null.
-				return GetObject(new PartialTransactionInfo(info, 30, 100, false), path);
+				return GetObject(new PartialTransactionInfo(info, 30, 100, false), remotePath);
 			}
 
 			if (!Services.ContainsName(path.ForwardingRoot))
@@ -412,7 +412,9 @@ namespace ZenraRex.CloudAPINet.Services
 				if (!destination.IsRoot && !destination.Parent.IsRoot) throw new InvalidOperationException("You can't copy a Service inside another service");
 				Service ns = ServiceConfiguration.CreateService(destination.Name, service.CloudService);
 				ns.Api.AuthString = service.Api.AuthString;
-				return AddService(info, ns);
+				RemoteObject remote = AddService(info, ns);
+				OnAuthenticationUpdated(new AuthenticationEventArgs());
+				return remote;
 
 				#endregion
 			}
@@ -450,6 +452,7 @@ namespace ZenraRex.CloudAPINet.Services
 			if (fullpath.IsRoot)
 			{
 				RemoveService(service);
+				OnAuthenticationUpdated(new AuthenticationEventArgs());
 			}
 			else
 			{
