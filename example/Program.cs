@@ -32,9 +32,10 @@ static class Example
         };
         CloudGroupAPI group = new CloudGroupAPI(configuration);
         string logins = args[0];
+        // Subscribed first: restoring may already renew a login.
+        group.AuthenticationUpdated += (sender, e) => File.WriteAllText(logins, group.AuthString);
         if (File.Exists(logins))
             group.AuthString = File.ReadAllText(logins);
-        group.AuthenticationUpdated += (sender, e) => File.WriteAllText(logins, group.AuthString);
 
         TransactionInfo info = new EmptyTransactionInfo(new TransactionFlags());
         try

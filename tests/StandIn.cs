@@ -13,6 +13,9 @@ using ZenraRex.CloudAPINet.Services;
 using ZenraRex.CloudAPINet.Services.CloudGroup;
 using ZenraRex.CloudAPINet.Services.CloudGroup.Data;
 
+// Mono's WinForms is not safe to use from several threads at once, and accounts sign in through forms.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>

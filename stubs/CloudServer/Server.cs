@@ -1,6 +1,6 @@
 /*
  * Stand-in for servers that can't be had here: the Live (SkyDrive) REST API v5.0 and its sign-in
- * service. One HttpListener on 127.0.0.1 that keeps real folders and files in memory (Drive.cs),
+ * service, and the Box API 2.0 and its sign-in service (BoxRoutes.cs). One HttpListener on 127.0.0.1 that keeps real folders and files in memory (Drive.cs),
  * signs in without a user (authorize redirects at once with a code), issues tokens and checks them
  * on every call. Runs and tests point the library's addresses at it through appSettings.
  */
@@ -87,6 +87,8 @@ namespace CloudServer
             {
                 if (path.Length > 1 && path[0] == "live")
                     HandleLive(c, path.Skip(1).ToArray());
+                else if (path.Length > 1 && path[0] == "box")
+                    HandleBox(c, path.Skip(1).ToArray());
                 else
                     Reply(c, 404, new JObject { ["error"] = "no such address" });
             }
