@@ -2,27 +2,17 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Linq;
-using System.Text;
 using Xunit;
-using ZenraRex.CloudAPINet.Authentication;
-using ZenraRex.CloudAPINet.Data;
+using ZenraRex.CloudAPINet.Interop;
 using ZenraRex.CloudAPINet.Services;
 using ZenraRex.CloudAPINet.Services.SkyDrive.Data;
 using static Tests.StandIn;
 
 namespace Tests
 {
-    public class SkyDriveTests
+    public class SkyDriveTests : AccountTests
     {
-        readonly CloudGroupAPI group = Group("Drive", CloudService.SkyDrive, Token("live").ToCode());
-        readonly string text = TempFile(Encoding.UTF8.GetBytes("hello"));
-
-        string Folder(string name)
-        {
-            group.CreateFolder(new Recorder(), "/Drive/" + name);
-            return "/Drive/" + name;
-        }
+        public SkyDriveTests() : base("Drive", CloudService.SkyDrive, "live") { }
 
         public static byte[] Png(int width, int height)
         {
@@ -35,58 +25,32 @@ namespace Tests
         }
 
         [Fact]
-        public void FilesGoUpAndComeBack()
+        public void ImagesHaveThumbnails()
         {
-            string dir = Folder("updown");
-            Recorder upload = new Recorder();
-            group.UploadFile(upload, text, dir + "/a.txt");
-            Assert.Equal(100, upload.Progresses.Last());
-
-            RemoteObject listed = Assert.Single(group.GetFolderContents(new Recorder(), dir));
-            Assert.Equal("a.txt", listed.Name);
-            Assert.Equal(5UL, listed.Size);
-            Assert.True(listed.IsFile);
-
-            string back = Path.GetTempFileName();
-            group.DownloadFile(new Recorder(), dir + "/a.txt", back);
-            Assert.Equal("hello", File.ReadAllText(back));
-            Assert.False(group.DownloadThumbnail(new Recorder(), dir + "/a.txt", back));
-
-            group.UploadFile(new Recorder(), TempFile(Png(800, 600)), dir + "/photo.png");
-            Assert.True(group.DownloadThumbnail(new Recorder(), dir + "/photo.png", back));
-            using (Image thumbnail = Image.FromFile(back))
-                Assert.Equal(new Size(176, 132), thumbnail.Size);
-        }
-
-        [Fact]
-        public void FilesAreRenamedMovedCopiedAndDeleted()
-        {
-            string dir = Folder("moves");
-            group.CreateFolder(new Recorder(), dir + "/sub");
+            string dir = Folder("thumbnails");
             group.UploadFile(new Recorder(), text, dir + "/a.txt");
+            group.UploadFile(new Recorder(), TempFile(Png(800, 600)), dir + "/photo.png");
 
-            group.MoveObject(new Recorder(), dir + "/a.txt", dir + "/b.txt");
-            group.MoveObject(new Recorder(), dir + "/b.txt", dir + "/sub/b.txt");
-            group.CopyObject(new Recorder(), dir + "/sub/b.txt", dir + "/b.txt");
-            Assert.Equal(new[] { "b.txt", "sub" }, Names(group.GetFolderContents(new Recorder(), dir)));
-            Assert.Equal(new[] { "b.txt" }, Names(group.GetFolderContents(new Recorder(), dir + "/sub")));
-
-            group.DeleteObject(new Recorder(), dir + "/sub");
-            Assert.Equal(new[] { "b.txt" }, Names(group.GetFolderContents(new Recorder(), dir)));
-            // What the server holds, seen without this group's cache.
-            CloudGroupAPI fresh = Group("Drive", CloudService.SkyDrive, Token("live").ToCode());
-            Assert.Equal(new[] { "b.txt" }, Names(fresh.GetFolderContents(new Recorder(), dir)));
+            string thumbnail = Path.GetTempFileName();
+            Assert.False(group.DownloadThumbnail(new Recorder(), dir + "/a.txt", thumbnail));
+            Assert.True(group.DownloadThumbnail(new Recorder(), dir + "/photo.png", thumbnail));
+            using (Image image = Image.FromFile(thumbnail))
+                Assert.Equal(new Size(176, 132), image.Size);
         }
 
         [Fact]
-        public void ExpiredTokenIsRefreshedBeforeTheCall()
+        public void FlagsReachPastMissingFoldersAndTheCache()
         {
-            OAuth2Token token = Token("live");
-            string expired = new OAuth2Token("no-longer-valid", token.RefreshToken, "bearer", DateTime.Now.AddMinutes(-1)).ToCode();
-            // Restoring reads the account's root; with the old access token it would be refused
-            // and the account left out.
-            CloudGroupAPI restored = Group("Drive", CloudService.SkyDrive, expired);
-            Assert.Equal(new[] { "Drive" }, Names(restored.GetFolderContents(new Recorder(), "/")));
+            string dir = Folder("flags");
+            Assert.Throws<DirectoryNotFoundException>(() => group.CreateFolder(new Recorder(), dir + "/x/y"));
+            group.CreateFolder(new Recorder(TransactionFlag.Recursive), dir + "/x/y");
+            Assert.Equal(new[] { "y" }, Names(group.GetFolderContents(new Recorder(), dir + "/x")));
+            Assert.Equal(new[] { "x" }, Names(group.GetFolderContents(new Recorder(), dir)));
+
+            // Another client adds a file: the cached listing misses it until Force.
+            Group(account, service, Token(server).ToCode()).UploadFile(new Recorder(), text, dir + "/late.txt");
+            Assert.Equal(new[] { "x" }, Names(group.GetFolderContents(new Recorder(), dir)));
+            Assert.Equal(new[] { "late.txt", "x" }, Names(group.GetFolderContents(new Recorder(TransactionFlag.Force), dir)));
         }
 
         [Fact]

@@ -327,7 +327,6 @@ namespace CloudServer
         static void Reply(HttpListenerContext c, int status, byte[] data, string contentType)
         {
             c.Response.StatusCode = status;
-            c.Response.KeepAlive = false;
             c.Response.ContentType = contentType;
             c.Response.ContentLength64 = data.Length;
             c.Response.OutputStream.Write(data, 0, data.Length);
