@@ -64,10 +64,10 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int __CxxRegisterExceptionObject(void* exceptionPointers, void* storage);
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll")]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* malloc(uint size);
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll")]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void free(void* memory);
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -333,14 +333,14 @@ internal partial class Module1
         {
             return 0;
         }
-        // The search block keeps the index of the last returned entry 4 bytes past its
-        // directory-string pointer. The full folder listing is fetched again on every call and
+        // The search block keeps the index of the last returned entry right after its
+        // directory-string pointer, one pointer size from its start. The full folder listing is fetched again on every call and
         // indexed by that counter. With a stored index of 2 and 3 entries, i becomes 3 and 0 is
         // returned to end the search.
-        int i = *(int*)((byte*)Hdl + 4) + 1;
+        int i = *(int*)((byte*)Hdl + sizeof(void*)) + 1;
         if (i < arr.Length)
         {
-            *(int*)((byte*)Hdl + 4) = i;
+            *(int*)((byte*)Hdl + sizeof(void*)) = i;
             bz(p, (SearchStruct*)Hdl, arr[i], FindData);
             return 1;
         }
