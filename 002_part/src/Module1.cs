@@ -334,7 +334,7 @@ internal partial class Module1
             return 0;
         }
         // The search block keeps the index of the last returned entry right after its
-        // directory-string pointer, one pointer size from its start. The full folder listing is fetched again on every call and
+        // directory-string pointer. The full folder listing is fetched again on every call and
         // indexed by that counter. With a stored index of 2 and 3 entries, i becomes 3 and 0 is
         // returned to end the search.
         int i = *(int*)((byte*)Hdl + sizeof(void*)) + 1;
