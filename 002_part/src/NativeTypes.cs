@@ -110,7 +110,6 @@ namespace b
 
     internal struct LanguageSupport
     {
-        private r message;
     }
 
     internal class ThisModule
