@@ -4,18 +4,16 @@ using ZenraRex.CloudAPINet.Interop;
 namespace Tests
 {
     /// <summary>
-    /// Keeps what an operation reports, for the tests to read.
+    /// Keeps the progress an operation reports, for the tests to read.
     /// </summary>
     public class Recorder : TransactionInfo
     {
         public List<int> Progresses = new List<int>();
-        public List<string> Lines = new List<string>();
 
         public Recorder(params TransactionFlag[] flags) : base(new TransactionFlags(flags)) { }
 
         public override void Log(LogLevel level, params string[] messages)
         {
-            Lines.Add(string.Concat(messages));
         }
 
         public override void Progress(int percentComplete)
