@@ -210,14 +210,12 @@ namespace CloudServer
             }
             if (path.Length == 4 && path[2] == "files" && method == "PUT")
             {
-                if (Live.Find(item, path[3]) != null && c.Request.QueryString["overwrite"] == "false")
+                // The library always asks for overwrite=false.
+                if (Live.Find(item, path[3]) != null)
                 {
                     Fail(c, "live", 400, "resource_already_exists", "The resource could not be created because it already exists.");
                     return;
                 }
-                Item old = Live.Find(item, path[3]);
-                if (old != null)
-                    Live.Remove(old);
                 Item file = Live.Add(item, path[3], ReadBody(c));
                 Reply(c, 201, new JObject { ["id"] = file.Id, ["name"] = file.Name, ["source"] = LiveUrl("content", file) });
                 return;
