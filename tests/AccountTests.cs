@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -71,6 +73,30 @@ namespace Tests
             // What the server holds, seen without this group's cache.
             CloudGroupAPI fresh = Group(account, service, Token(server).ToCode());
             Assert.Equal(new[] { "b.txt" }, Names(fresh.GetFolderContents(new Recorder(), dir)));
+        }
+
+        public static byte[] Png(int width, int height)
+        {
+            using (Bitmap bitmap = new Bitmap(width, height))
+            using (MemoryStream png = new MemoryStream())
+            {
+                bitmap.Save(png, ImageFormat.Png);
+                return png.ToArray();
+            }
+        }
+
+        [Fact]
+        public void ImagesHaveThumbnails()
+        {
+            string dir = Folder("thumbnails");
+            group.UploadFile(new Recorder(), text, dir + "/a.txt");
+            group.UploadFile(new Recorder(), TempFile(Png(800, 600)), dir + "/photo.png");
+
+            string thumbnail = Path.GetTempFileName();
+            Assert.False(group.DownloadThumbnail(new Recorder(), dir + "/a.txt", thumbnail));
+            Assert.True(group.DownloadThumbnail(new Recorder(), dir + "/photo.png", thumbnail));
+            using (Image image = Image.FromFile(thumbnail))
+                Assert.Equal(new Size(176, 132), image.Size);
         }
 
         /// <summary>

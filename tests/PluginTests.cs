@@ -116,7 +116,7 @@ namespace Tests
         [Fact]
         public void PreviewFitsTheThumbnailIntoTheBox()
         {
-            string folder = Folder("preview", ("photo.png", SkyDriveTests.Png(800, 600)), ("a.txt", new byte[1]));
+            string folder = Folder("preview", ("photo.png", AccountTests.Png(800, 600)), ("a.txt", new byte[1]));
             HBITMAP__* bitmap;
             fixed (char* photo = folder + "\\photo.png")
                 Assert.Equal(257, CloudWFX.FsGetPreviewBitmap(photo, 88, 88, &bitmap));

@@ -1,6 +1,4 @@
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using Xunit;
 using ZenraRex.CloudAPINet.Interop;
@@ -13,30 +11,6 @@ namespace Tests
     public class SkyDriveTests : AccountTests
     {
         public SkyDriveTests() : base("Drive", CloudService.SkyDrive, "live") { }
-
-        public static byte[] Png(int width, int height)
-        {
-            using (Bitmap bitmap = new Bitmap(width, height))
-            using (MemoryStream png = new MemoryStream())
-            {
-                bitmap.Save(png, ImageFormat.Png);
-                return png.ToArray();
-            }
-        }
-
-        [Fact]
-        public void ImagesHaveThumbnails()
-        {
-            string dir = Folder("thumbnails");
-            group.UploadFile(new Recorder(), text, dir + "/a.txt");
-            group.UploadFile(new Recorder(), TempFile(Png(800, 600)), dir + "/photo.png");
-
-            string thumbnail = Path.GetTempFileName();
-            Assert.False(group.DownloadThumbnail(new Recorder(), dir + "/a.txt", thumbnail));
-            Assert.True(group.DownloadThumbnail(new Recorder(), dir + "/photo.png", thumbnail));
-            using (Image image = Image.FromFile(thumbnail))
-                Assert.Equal(new Size(176, 132), image.Size);
-        }
 
         [Fact]
         public void FlagsReachPastMissingFoldersAndTheCache()

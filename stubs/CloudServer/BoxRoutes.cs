@@ -81,6 +81,12 @@ namespace CloudServer
                 case "GET files/*/content":
                     Reply(c, 200, item.Data, "application/octet-stream");
                     break;
+                case "GET files/*/thumbnail.png":
+                    if (item.Thumbnail != null)
+                        Reply(c, 200, item.Thumbnail, "image/png");
+                    else
+                        Fail(c, "box", 404, "not_found", "There is no thumbnail for this file.");
+                    break;
                 case "PUT folders/*":
                 case "PUT files/*":
                     if (Free(c, parent ?? item.Parent, name, item))

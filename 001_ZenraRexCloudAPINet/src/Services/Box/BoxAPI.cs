@@ -267,6 +267,42 @@ namespace ZenraRex.CloudAPINet.Services.Box
         }
 
         /// <summary>
+        /// Only a 200 answer carries the image; Box answers 202 while it is still making it, 302 to a
+        /// placeholder and 404 for a type that has none. A folder has no thumbnail.
+        /// </summary>
+        public override bool DownloadThumbnail(TransactionInfo info, RemotePath remoteFile, string localFile)
+        {
+            RemoteObject remote = GetObject(info, remoteFile);
+            if (remote.IsFolder)
+            {
+                return false;
+            }
+            HttpWebRequest request = createRequest(info, "GET", base_url + "/" + remote.Id + "/thumbnail.png?min_width=160&min_height=160");
+            request.AllowAutoRedirect = false;
+            try
+            {
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                {
+                    if (response.StatusCode != HttpStatusCode.OK)
+                    {
+                        return false;
+                    }
+                    using (Stream stream = response.GetResponseStream())
+                    using (FileStream fileStream = File.Open(localFile, FileMode.Create))
+                    {
+                        stream.CopyTo(fileStream);
+                    }
+                }
+            }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                ex.Response.Close();
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
         /// One update sets both the name and the folder, so a move may also rename.
         /// </summary>
         public override RemoteObject MoveObject(TransactionInfo info, RemoteObject remoteFile, RemoteObject destination, String newName)

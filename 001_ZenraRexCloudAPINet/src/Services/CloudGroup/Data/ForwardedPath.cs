@@ -3,7 +3,7 @@ using ZenraRex.CloudAPINet.Data;
 namespace ZenraRex.CloudAPINet.Services.CloudGroup.Data
 {
 	/// <summary>
-	/// Una ruta dentro del grupo: the first segment names the service (ForwardingRoot), and the
+	/// A path inside the group: the first segment names the service (ForwardingRoot), and the
 	/// path itself is the rest, inside that service. IsRoot means the service's own root.
 	/// </summary>
 	public class ForwardedPath : RemotePath

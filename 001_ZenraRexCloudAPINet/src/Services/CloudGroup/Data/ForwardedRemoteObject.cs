@@ -5,7 +5,7 @@ using ZenraRex.CloudAPINet.Data;
 namespace ZenraRex.CloudAPINet.Services.CloudGroup.Data
 {
 	/// <summary>
-	/// Un objeto de un servicio, visto dentro del grupo. Everything but the name is read from the
+	/// An object of a service, seen inside the group. Everything but the name is read from the
 	/// service's own object; the name is the object's own unless one is given.
 	/// </summary>
 	public class ForwardedRemoteObject : RemoteObject

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 namespace ZenraRex.CloudAPINet.Services.CloudGroup.Forms
 {
 	/// <summary>
-	/// Dialogo para elegir el tipo de un servicio nuevo. Lists the services the configuration
+	/// Dialog to choose the kind of a new service. Lists the services the configuration
 	/// enables; DialogResult OK means ServiceSelected holds the chosen one.
 	/// </summary>
 	public class NewServiceForm : Form
