@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Newtonsoft.Json;
@@ -29,6 +30,8 @@ namespace Tests
             Assert.NotNull(group.GetFolderContents(new Recorder(), "/New"));
 
             group.CopyObject(new Recorder(), "/New", "/Copy");
+            // A rename onto a name in use fails and keeps the account.
+            Assert.Throws<ArgumentException>(() => group.MoveObject(new Recorder(), "/New", "/Copy"));
             Assert.Equal(new[] { "Copy", "New" }, Names(group.GetFolderContents(new Recorder(), "/")));
             group.DeleteObject(new Recorder(), "/New");
             Assert.Equal(3, updates);

@@ -37,14 +37,22 @@ namespace Tests
             cache.RegisterObject(new RemotePath("/dir"), new RootObject("dir"), new RemoteObject[] { old });
             Assert.Same(old, cache.GetFile(new RemotePath("/dir/old")));
 
+            // Adding re-registers the listing's entries, which keep their own listings.
             RemoteObject added = new RootObject("new");
-            cache.RegisterObject(new RemotePath("/dir/new"), added);
+            RemoteObject[] inside = { new RootObject("inside") };
+            cache.RegisterObject(new RemotePath("/dir/new"), added, inside);
             Assert.Equal(new[] { old, added }, cache.GetFilesContained(new RemotePath("/dir")));
+            Assert.Equal(inside, cache.GetFilesContained(new RemotePath("/dir/new")));
+
+            // A fresh object for a listed name takes the place of the old one.
+            RemoteObject fresh = new RootObject("new");
+            cache.RegisterObject(new RemotePath("/dir/new"), fresh);
+            Assert.Equal(new[] { old, fresh }, cache.GetFilesContained(new RemotePath("/dir")));
 
             cache.UnregisterObject(new RemotePath("/dir/old"));
             Thread.Sleep(20);
             Assert.False(cache.ContainsPath("/dir/old"));
-            Assert.Equal(new[] { added }, cache.GetFilesContained(new RemotePath("/dir")));
+            Assert.Equal(new[] { fresh }, cache.GetFilesContained(new RemotePath("/dir")));
         }
 
         [Fact]

@@ -16,8 +16,9 @@ namespace Tests
         public void FlagsReachPastMissingFoldersAndTheCache()
         {
             string dir = Folder("flags");
-            Assert.Throws<DirectoryNotFoundException>(() => group.CreateFolder(new Recorder(), dir + "/x/y"));
-            group.CreateFolder(new Recorder(TransactionFlag.Recursive), dir + "/x/y");
+            Assert.Throws<DirectoryNotFoundException>(() => group.CreateFolder(new Recorder(), dir + "/x/y/z"));
+            group.CreateFolder(new Recorder(TransactionFlag.Recursive), dir + "/x/y/z");
+            Assert.Equal(new[] { "z" }, Names(group.GetFolderContents(new Recorder(), dir + "/x/y")));
             Assert.Equal(new[] { "y" }, Names(group.GetFolderContents(new Recorder(), dir + "/x")));
             Assert.Equal(new[] { "x" }, Names(group.GetFolderContents(new Recorder(), dir)));
 

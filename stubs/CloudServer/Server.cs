@@ -117,8 +117,9 @@ namespace CloudServer
         }
 
         /// <summary>
-        /// Trades a code, once, or a refresh token for a new token. Box refresh tokens are used once
-        /// and replaced; Live ones stay valid.
+        /// Trades a code, once, or a refresh token and the client secret for a new token. Box
+        /// refresh tokens are used once and replaced; Live ones stay valid. Refresh tokens hold
+        /// '+', '/' and '=', as encoded tokens do, so they only come back whole when form-encoded.
         /// </summary>
         void Token(HttpListenerContext c, string service)
         {
@@ -127,14 +128,14 @@ namespace CloudServer
             Dictionary<string, string> grants = byCode ? codes : refreshTokens;
             string key, owner;
             form.TryGetValue(byCode ? "code" : "refresh_token", out key);
-            if (key == null || !grants.TryGetValue(key, out owner) || owner != service)
+            if (key == null || !grants.TryGetValue(key, out owner) || owner != service || (!byCode && !form.ContainsKey("client_secret")))
             {
-                Reply(c, 400, new JObject { ["error"] = "invalid_grant", ["error_description"] = "The code or refresh token is not valid." });
+                Reply(c, 400, new JObject { ["error"] = "invalid_grant", ["error_description"] = "The code, refresh token or client secret is not valid." });
                 return;
             }
             if (byCode || service == "box")
                 grants.Remove(key);
-            string access = NewKey(), refresh = byCode || service == "box" ? NewKey() : key;
+            string access = NewKey(), refresh = byCode || service == "box" ? "+/" + NewKey() + "=" : key;
             accessTokens[access] = new Grant { Service = service, Expires = DateTime.UtcNow.AddSeconds(TokenLifetime) };
             refreshTokens[refresh] = service;
             Reply(c, 200, new JObject { ["token_type"] = "bearer", ["expires_in"] = TokenLifetime, ["access_token"] = access, ["refresh_token"] = refresh });
@@ -178,13 +179,14 @@ namespace CloudServer
                     return;
                 case "content":
                 case "thumbnail":
-                    // Download addresses work without a token, as the service's own do.
+                    // Download addresses work without a token, as the service's own do. File
+                    // contents come in chunks, without a length.
                     item = Live.Get(path[1]);
                     byte[] data = item == null ? null : path[0] == "content" ? item.Data : item.Thumbnail;
                     if (data == null)
                         Fail(c, "live", 404, "resource_not_found", "There is no such file.");
                     else
-                        Reply(c, 200, data, "application/octet-stream");
+                        Reply(c, 200, data, "application/octet-stream", path[0] == "content");
                     return;
                 case "v5.0":
                     break;
@@ -322,11 +324,14 @@ namespace CloudServer
             Reply(c, status, body == null ? new byte[0] : Encoding.UTF8.GetBytes(body.ToString()), "application/json");
         }
 
-        static void Reply(HttpListenerContext c, int status, byte[] data, string contentType)
+        static void Reply(HttpListenerContext c, int status, byte[] data, string contentType, bool chunked = false)
         {
             c.Response.StatusCode = status;
             c.Response.ContentType = contentType;
-            c.Response.ContentLength64 = data.Length;
+            if (chunked)
+                c.Response.SendChunked = true;
+            else
+                c.Response.ContentLength64 = data.Length;
             c.Response.OutputStream.Write(data, 0, data.Length);
             c.Response.Close();
         }
@@ -341,7 +346,7 @@ namespace CloudServer
         static Dictionary<string, string> ReadForm(HttpListenerContext c)
         {
             return Encoding.UTF8.GetString(ReadBody(c)).Split('&').Select(pair => pair.Split(new[] { '=' }, 2))
-                .Where(pair => pair.Length == 2).ToDictionary(pair => pair[0], pair => Uri.UnescapeDataString(pair[1]));
+                .Where(pair => pair.Length == 2).ToDictionary(pair => pair[0], pair => Uri.UnescapeDataString(pair[1].Replace('+', ' ')));
         }
 
         #endregion

@@ -202,6 +202,7 @@ namespace ZenraRex.CloudAPINet.Authentication
 							if (webEx.Response != null)
 							{
 								var err = new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
+								webEx.Response.Close();
 								throw new Exception(err, webEx);
 							}
 							else
@@ -210,6 +211,7 @@ namespace ZenraRex.CloudAPINet.Authentication
 							}
 						}
 						String resultString = new StreamReader(response.GetResponseStream()).ReadToEnd();
+						response.Close();
 
 						// The raw JSON is kept here and parsed only when getToken is called.
 						TokenText = resultString;
@@ -233,9 +235,10 @@ namespace ZenraRex.CloudAPINet.Authentication
 			var tokenRequestUri = new UriBuilder(TokenUrl);
 			string[] query_lines = {
 							"client_id=" + ClientId,
+							"client_secret=" + ClientSecret,
 							"redirect_uri=" + Uri.EscapeUriString(RedirectUrl),
 							"grant_type=refresh_token",
-							"refresh_token=" + AuthenticationToken.RefreshToken
+							"refresh_token=" + Uri.EscapeDataString(AuthenticationToken.RefreshToken)
 						};
 
 			UTF8Encoding encoding = new UTF8Encoding();
@@ -261,6 +264,7 @@ namespace ZenraRex.CloudAPINet.Authentication
 				throw new Exception(new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd());
 			}
 			String resultString = new StreamReader(response.GetResponseStream()).ReadToEnd();
+			response.Close();
 
 			TokenText = resultString;
 			info.Log(Interop.LogLevel.Debug, "Refreshed!");

@@ -28,7 +28,7 @@ namespace ZenraRex.CloudAPINet.Data
 			itemsByPath[remoteObject.Path.NormalizedPath] = new RemoteFileCacheItem(remoteObject, contents, Timeout);
 
 			// If the parent's listing is cached, append this object unless the listing already
-			// holds it (compared with ==), then re-register the parent.
+			// holds its name, then re-register the parent. An entry of that name is replaced.
 			if (path.Parent != null)
 			{
 				RemoteObject file = GetFile(path.Parent);
@@ -40,8 +40,9 @@ namespace ZenraRex.CloudAPINet.Data
 						bool found = false;
 						for (uint i = 0; i < files.Length; i++)
 						{
-							if (remoteObject == files[i])
+							if (path.Name == files[i].Name)
 							{
+								files[i] = remoteObject;
 								found = true;
 								break;
 							}
@@ -58,8 +59,12 @@ namespace ZenraRex.CloudAPINet.Data
 			}
 			if (contents != null)
 			{
+				// Each child keeps the listing cached for it, if any.
 				foreach (RemoteObject ro in contents)
-					RegisterObject(new RemotePath(remoteObject.Path.NormalizedPath + "\\" + ro.Name), ro, null);
+				{
+					RemotePath childPath = new RemotePath(remoteObject.Path.NormalizedPath + "\\" + ro.Name);
+					RegisterObject(childPath, ro, GetFilesContained(childPath));
+				}
 			}
 		}
 
@@ -73,7 +78,7 @@ namespace ZenraRex.CloudAPINet.Data
 				item.Expire();
 			}
 			// Rebuild the parent's cached listing without this item's object.
-			if (ContainsPath(path.Parent) && item != null)
+			if (path.Parent != null && ContainsPath(path.Parent) && item != null)
 			{
 				RemoteObject[] files = GetFilesContained(path.Parent);
 				if (files != null)

@@ -31,8 +31,16 @@ namespace ZenraRex.CloudAPINet.Services
                 else
                 {
                     // Listing the parent caches every child, including this path if it exists;
-                    // still missing afterwards means it does not exist.
-                    RemoteObject[] contents = GetFolderContents(info, remotePath.Parent);
+                    // still missing afterwards means it does not exist, as does a missing parent.
+                    RemoteObject[] contents;
+                    try
+                    {
+                        contents = GetFolderContents(info, remotePath.Parent);
+                    }
+                    catch (RemoteFolderNotFoundException)
+                    {
+                        return null;
+                    }
                     if (contents == null)
                         return null;
                     if (!FileCache.ContainsPath(remotePath))
@@ -84,8 +92,8 @@ namespace ZenraRex.CloudAPINet.Services
 
             info.Log(LogLevel.Details, "Checking cache");
             RemoteObject[] folderContent = FileCache.GetFilesContained(remotePath);
-            // Only a missing listing triggers a download; the result is cached with the folder.
-            if (folderContent == null)
+            // A missing listing or Force triggers a download; the result is cached with the folder.
+            if (folderContent == null || info.TransactionFlags.Force)
             {
                 info.Log(LogLevel.Details, "Not in cache, downloading");
                 folderContent = GetFolderContents(info, folder);

@@ -96,14 +96,14 @@ namespace ZenraRex.CloudAPINet.Services
 				{
 					continue;
 				}
-				// A rejected login is ignored here. AddService then checks Api.Authenticated
-				// itself.
+				// A rejected login skips the entry, like one whose kind cannot be created.
 				try
 				{
 					service.Api.AuthString = st.Authentication;
 				}
 				catch (AuthenticationException)
 				{
+					continue;
 				}
 				// No user operation is running during a restore, so an empty transaction with no
 				// flags is passed.
@@ -154,7 +154,15 @@ namespace ZenraRex.CloudAPINet.Services
 			}
 			// Dictionary.Add throws ArgumentException when a service with the same name is already
 			// registered.
-			Services.AddCloudService(service);
+			try
+			{
+				Services.AddCloudService(service);
+			}
+			catch (ArgumentException)
+			{
+				service.Api.AuthenticationUpdated -= new EventHandler<AuthenticationEventArgs>(api_AuthenticationUpdated);
+				throw;
+			}
 			// Only service roots use this three-argument form, with the service name given for
 			// both values.
 			RemoteObject forward = new ForwardedRemoteObject(remote, service.Name, service.Name);
@@ -363,9 +371,18 @@ namespace ZenraRex.CloudAPINet.Services
 				Service ns = ServiceConfiguration.CreateService(destination.Name, service.CloudService);
 				ns.Api.AuthString = service.Api.AuthString;
 				// Removed before adding, so the new name may equal the old one without a
-				// duplicate-key failure.
+				// duplicate-key failure. If the new service is not added, the old one is put back.
 				RemoveService(service);
-				RemoteObject remote = AddService(info, ns);
+				RemoteObject remote = null;
+				try
+				{
+					remote = AddService(info, ns);
+				}
+				finally
+				{
+					if (remote == null)
+						AddService(info, service);
+				}
 				// The set of service names changed, so the saved auth string changes too.
 				OnAuthenticationUpdated(new AuthenticationEventArgs());
 				return remote;

@@ -137,13 +137,13 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
             UriBuilder builder = new UriBuilder(token_url);
 
 
-            // Fields are "key=value" pairs joined with "&", with values inserted as given.
+            // Fields are "key=value" pairs joined with "&"; the refresh token is form-encoded.
             // redirect_uri here is the fixed desktop endpoint, not RedirectUrl.
             String[] post = { "client_id=" + this.ClientID,
                                 "client_secret=" + this.ClientSecret,
                                 "redirect_uri=" + "https://login.live.com/oauth20_desktop.srf",
                                 "grant_type=refresh_token",
-                                "refresh_token=" + this.authenticationToken.RefreshToken,
+                                "refresh_token=" + Uri.EscapeDataString(this.authenticationToken.RefreshToken),
             };
 
             UTF8Encoding encoding = new UTF8Encoding();
@@ -167,11 +167,15 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
             }
             catch (WebException ex)
             {
-                // On an error status the response body becomes the exception message.
+                // On an error status the response body becomes the exception message; without a
+                // response, the request status does.
+                if (ex.Response == null)
+                    throw new Exception("Request status: " + ex.Status, ex);
                 throw new Exception(new StreamReader(ex.Response.GetResponseStream()).ReadToEnd());
             }
 
             String content = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
+            webResponse.Close();
 
             // With NullValueHandling.Ignore, JSON nulls are skipped, so those token properties
             // keep their constructor defaults.
@@ -225,13 +229,16 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
 
             
             // An error status surfaces as a WebException whose response body is appended to the
-            // message. Any other failure becomes a generic message without the inner exception.
+            // message; one without a response keeps it as the inner exception. Any other failure
+            // becomes a generic message without the inner exception.
             try
             {                
                 response = (HttpWebResponse)request.GetResponse();
             }
             catch (WebException ex)
             {
+                if (ex.Response == null)
+                    throw new Exception("Error de red", ex);
                 String body = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                 throw new Exception("Error de red: " + body);
             }
@@ -312,6 +319,10 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
             catch (JsonSerializationException)
             {
                 throw new FormatException();
+            }
+            finally
+            {
+                reader.Close();
             }
             
 
@@ -485,9 +496,9 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
             FileStream fileStream = File.Open(localFile, FileMode.Create);
 
             long length = res.ContentLength;
-            // When ContentLength is 0 or unknown (-1), nothing is copied and an empty file is
-            // left.
-            if (length > 0)
+            // When ContentLength is 0 nothing is copied; when it is unknown (-1) the body is
+            // copied to its end without progress.
+            if (length != 0)
             {
                 do
                 {
@@ -503,8 +514,11 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
 
                     // Example: 2896 of 5792 bytes gives 50. The final pass reads 0 bytes and
                     // writes nothing.
-                    int percentage = (int)Math.Round((double)100 * totalWrote / length);
-                    info.Progress(percentage);
+                    if (length > 0)
+                    {
+                        int percentage = (int)Math.Round((double)100 * totalWrote / length);
+                        info.Progress(percentage);
+                    }
 
                 } while (wrote > 0);
             }
