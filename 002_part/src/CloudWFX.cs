@@ -113,14 +113,7 @@ public static unsafe class CloudWFX
         }
         finally
         {
-            try
-            {
-                File.Delete(thumbnail);
-            }
-            catch (IOException)
-            {
-                // Still open in the previewed bitmap where the system locks open files.
-            }
+            File.Delete(thumbnail);
         }
     }
 }

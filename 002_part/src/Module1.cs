@@ -448,8 +448,11 @@ internal partial class Module1
                 g.DrawImage(tempBitmap, 0, 0, (int)newzoomWidth, (int)newzoomHeight);
             }
             IntPtr unmanagedIntPtr = bm.GetHbitmap();
+            bm.Dispose();
             *ReturnedBitmap = (HBITMAP__*)unmanagedIntPtr.ToPointer();
         }
+        // The handles outlive the managed bitmaps; disposing the loaded one releases the file.
+        tempBitmap.Dispose();
         // The same value is returned on both paths, so the caller cannot tell whether the image
         // was scaled.
         return 257;
