@@ -221,7 +221,7 @@ internal partial class Module1
     {
         // MultiByteToWideChar takes an int count, so lengths above int.MaxValue are rejected
         // before the cast.
-        if (_count > 2147483647)
+        if (_count > int.MaxValue)
         {
             throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
         }
@@ -236,7 +236,7 @@ internal partial class Module1
     }
     internal static unsafe void ConvertToWideChar(char* _dest, uint _size, sbyte* _src, uint _count)
     {
-        if (_size > 2147483647 || _count > 2147483647)
+        if (_size > int.MaxValue || _count > int.MaxValue)
         {
             throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
         }
@@ -324,7 +324,7 @@ internal partial class Module1
         // Hdl's first field points at the remote directory path. That path is the folder to list
         // and also both paths of the transaction.
         string RemoteDir = WCHARToString(*(char**)Hdl);
-        ZenraRex.CloudAPINet.Interop.TransactionFlags transactionFlags = new ZenraRex.CloudAPINet.Interop.TransactionFlags(new ZenraRex.CloudAPINet.Interop.TransactionFlag[0]);
+        TransactionFlags transactionFlags = new TransactionFlags();
         char* remotePath = *(char**)Hdl;
         TCFileTransactionInfo transaction = new TCFileTransactionInfo(remotePath, remotePath, transactionFlags);
         RemoteObject[] arr = GetCloudApi((o*)p).GetFolderContents(transaction, RemoteDir);
@@ -364,7 +364,7 @@ internal partial class Module1
         {
             return 6;
         }
-        ZenraRex.CloudAPINet.Interop.TransactionFlags flags = new ZenraRex.CloudAPINet.Interop.TransactionFlags(new ZenraRex.CloudAPINet.Interop.TransactionFlag[0]);
+        TransactionFlags flags = new TransactionFlags();
         if (OverWrite != 0)
         {
             flags.Overwrite = true;
@@ -432,9 +432,9 @@ internal partial class Module1
         else
         {
             float bitmapWidth = tempBitmap.Width;
-            float wx = (float)width / bitmapWidth;
+            float wx = width / bitmapWidth;
             float bitmapHeight = tempBitmap.Height;
-            float hy = (float)height / bitmapHeight;
+            float hy = height / bitmapHeight;
             // The smaller ratio keeps the aspect and fits both sides. An 800×600 image in a
             // 200×200 box gives wx 0.25 and hy 0.333, so the zoom is 0.25 and the result is
             // 200×150. The int casts below drop fractional pixels.
@@ -480,12 +480,12 @@ internal partial class Module1
         {
             Log(LogLevel.Normal, "No INI File, authenticating");
             // Without a saved file, authentication starts here, during parameter setup.
-            GetCloudApi((o*)p).Authenticate(new TCTransactionInfo(new TransactionFlags(new TransactionFlag[0])));
+            GetCloudApi((o*)p).Authenticate(new TCTransactionInfo(new TransactionFlags()));
         }
     }
     internal static unsafe void StatusInfo(ILBridge_CloudAPI* p, char* RemoteDir, int InfoStartEnd, int InfoOperation)
     {
-        TCTransactionInfo transaction = new TCTransactionInfo(new TransactionFlags(new TransactionFlag[0]));
+        TCTransactionInfo transaction = new TCTransactionInfo(new TransactionFlags());
         string Operation;
         // Operation codes are 1-based, so 1 maps to case 0. Zero, negative values and values above
         // 18 fall to "Unknown operation".
