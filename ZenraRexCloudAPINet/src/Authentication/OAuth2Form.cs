@@ -182,7 +182,6 @@ namespace ZenraRex.CloudAPINet.Authentication
 						var data = encoding.GetBytes(String.Join("&", query_lines));
 
 						var request = WebRequest.Create(tokenRequestUri.Uri);
-						request.ContentLength = 0;
 						request.ContentType = "application/x-www-form-urlencoded";
 						request.Method = "POST";
 						request.ContentLength = data.Length;
@@ -245,7 +244,6 @@ namespace ZenraRex.CloudAPINet.Authentication
 			var data = encoding.GetBytes(String.Join("&", query_lines));
 
 			WebRequest request = WebRequest.Create(tokenRequestUri.Uri);
-			request.ContentLength = 0;
 			request.ContentType = "application/x-www-form-urlencoded";
 			request.Method = "POST";
 			request.ContentLength = data.Length;

@@ -47,17 +47,10 @@ namespace ZenraRex.CloudAPINet.Interop
         /// </summary>
 		public abstract void Progress(Int32 percentComplete);
 
-		private event EventHandler userAbort;
-		public event EventHandler UserAbort
-		{
-			// Add and remove retry with CompareExchange, so subscribers on different threads
-			// cannot lose each other's handlers.
-			add { EventHandler ehr, ehs;  do { ehs = userAbort; ehr = (EventHandler)System.Delegate.Combine(ehs, value); } while (System.Threading.Interlocked.CompareExchange<EventHandler>(ref userAbort, ehr, ehs) != ehs); }
-			remove { EventHandler ehr, ehs;  do { ehs = userAbort; ehr = (EventHandler)System.Delegate.Remove(ehs, value); } while (System.Threading.Interlocked.CompareExchange<EventHandler>(ref userAbort, ehr, ehs) != ehs); }
-		}
+		public event EventHandler UserAbort;
 		protected void OnUserAbort()
 		{
-			if (userAbort != null) { userAbort(this, new System.EventArgs()); }
+			if (UserAbort != null) { UserAbort(this, new System.EventArgs()); }
 		}
 		/// <summary>
 		/// Aborted is set before the event fires, so handlers already see it as true. A second call

@@ -23,7 +23,7 @@ namespace ZenraRex.CloudAPINet.Services
 			return CreateFolderByPath(info, path.NormalizedPath);
 		}
 
-		public override void DeleteObject(TransactionInfo info, RemoteObject remotePath)
+		public override void DeleteObject(TransactionInfo info, RemoteObject remoteObject)
 		{
 		}
 	}

@@ -107,7 +107,7 @@ namespace ZenraRex.CloudAPINet.Services
 				}
 				// No user operation is running during a restore, so an empty transaction with no
 				// flags is passed.
-				AddService(new EmptyTransactionInfo(new TransactionFlags(new TransactionFlag[0])), service);
+				AddService(new EmptyTransactionInfo(new TransactionFlags()), service);
 			}
 			Authenticated = true;
 			OnAuthenticationUpdated(new AuthenticationEventArgs());
@@ -119,7 +119,7 @@ namespace ZenraRex.CloudAPINet.Services
 		/// </summary>
 		private void api_AuthenticationUpdated(object sender, EventArgs e)
 		{
-			RefreshAuthentication(new EmptyTransactionInfo(new TransactionFlags(new TransactionFlag[0])));
+			RefreshAuthentication(new EmptyTransactionInfo(new TransactionFlags()));
 		}
 
 		/// <summary>
@@ -228,18 +228,18 @@ namespace ZenraRex.CloudAPINet.Services
 			#endregion
 
 			Service service = Services[fullpath.ForwardingRoot];
-			RemoteObject subill = service.Api.GetObject(info, fullpath);
-			if (subill == null) return null;
+			RemoteObject remote = service.Api.GetObject(info, fullpath);
+			if (remote == null) return null;
 
 			#region En el Caso de que seamos una raiz
 
 			// The path names a service itself, so its root is shown under the service name.
 			if (fullpath.IsRoot)
-				return new ForwardedRemoteObject(subill, fullpath.ForwardingRoot, fullpath.ForwardingRoot);
+				return new ForwardedRemoteObject(remote, fullpath.ForwardingRoot, fullpath.ForwardingRoot);
 
 			#endregion
 
-			return new ForwardedRemoteObject(subill, fullpath.ForwardingRoot);
+			return new ForwardedRemoteObject(remote, fullpath.ForwardingRoot);
 		}
 
 		public override RemoteObject CreateFolder(TransactionInfo info, RemotePath remotePath)
@@ -268,8 +268,8 @@ namespace ZenraRex.CloudAPINet.Services
 			if (!Services.ContainsName(path.ForwardingRoot))
 				throw new RemoteObjectNotFoundException(null, null);
 			Service service2 = Services[path.ForwardingRoot];
-			RemoteObject up = service2.Api.CreateFolder(info, path);
-			return new ForwardedRemoteObject(up, path.ForwardingRoot);
+			RemoteObject folder = service2.Api.CreateFolder(info, path);
+			return new ForwardedRemoteObject(folder, path.ForwardingRoot);
 		}
 
 		public override RemoteObject[] GetFolderContents(TransactionInfo info, RemotePath remotePath)
@@ -286,12 +286,12 @@ namespace ZenraRex.CloudAPINet.Services
 			#endregion
 
 			Service service = Services[fullpath.ForwardingRoot];
-			RemoteObject[] remotePaths = service.Api.GetFolderContents(info, fullpath);
-			ForwardedRemoteObject[] forwardedRemotes = new ForwardedRemoteObject[remotePaths.Length];
+			RemoteObject[] contents = service.Api.GetFolderContents(info, fullpath);
+			ForwardedRemoteObject[] forwardedRemotes = new ForwardedRemoteObject[contents.Length];
 
-			for (uint i = 0; i < remotePaths.Length; i++)
+			for (uint i = 0; i < contents.Length; i++)
 			{
-				forwardedRemotes[i] = new ForwardedRemoteObject(remotePaths[i], fullpath.ForwardingRoot);
+				forwardedRemotes[i] = new ForwardedRemoteObject(contents[i], fullpath.ForwardingRoot);
 			}
 
 			return forwardedRemotes;
@@ -519,7 +519,7 @@ namespace ZenraRex.CloudAPINet.Services
 			throw new NotSupportedException();
 		}
 
-		public override void DeleteObject(TransactionInfo info, RemoteObject remotePath)
+		public override void DeleteObject(TransactionInfo info, RemoteObject remoteObject)
 		{
 			throw new NotSupportedException();
 		}

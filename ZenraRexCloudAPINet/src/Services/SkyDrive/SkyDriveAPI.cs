@@ -66,14 +66,7 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
             String content = reader.ReadToEnd();
             reader.Close();
             
-            try
-            {
-                resultObject = JsonConvert.DeserializeObject<SkyDriveRemoteObject>(content);
-            }
-            catch (JsonSerializationException ex)
-            {
-                throw ex;
-            }
+            resultObject = JsonConvert.DeserializeObject<SkyDriveRemoteObject>(content);
            
             return resultObject;
 
@@ -150,7 +143,6 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
             byte[] byteData = encoding.GetBytes(string.Join("&", post));
 
             WebRequest request = WebRequest.Create(builder.Uri);
-            request.ContentLength = 0;
             request.ContentType = "application/x-www-form-urlencoded";
             request.Method = "POST";
             request.ContentLength = byteData.Length;
@@ -668,10 +660,10 @@ namespace ZenraRex.CloudAPINet.Services.SkyDrive
             }
         }
 
-        public override void DeleteObject(TransactionInfo info, RemoteObject remotePath)
+        public override void DeleteObject(TransactionInfo info, RemoteObject remoteObject)
         {
             // The body is read to the end so the response is consumed.
-            HttpWebResponse httpResponse = deleteRequest(info, "/" + remotePath.Id);
+            HttpWebResponse httpResponse = deleteRequest(info, "/" + remoteObject.Id);
             new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();            
         }
     }
