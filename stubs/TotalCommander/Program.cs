@@ -2,7 +2,7 @@
  * Stand-in for Total Commander, the host that loads the file-system plug-in: a console program that
  * loads the plug-in from its path and calls its exports by name as the host does (FsInit with its
  * callbacks, FsSetDefaultParams, then one operation wrapped in FsStatusInfo), printing the log lines,
- * progress and results it gets back. Only what the plug-in's jobs need is here.
+ * progress and results it gets back. Only what these calls need is here.
  */
 using System;
 using System.Drawing;
